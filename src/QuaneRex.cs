@@ -1017,10 +1017,10 @@ namespace GarnoRix
 
         public string euckrToUTF8(string euckr)
         {
-            // Encodes the text with code page 949 and then reads those bytes back as UTF-16, two
-            // bytes per character. An odd byte count leaves the last byte unpaired, and the result
-            // is not the UTF-8 text the name suggests.
-            return System.Text.Encoding.Unicode.GetString(System.Text.Encoding.GetEncoding(949).GetBytes(euckr));
+            // Encodes the text with code page 949, converts those bytes to UTF-8 and reads them
+            // back as UTF-8.
+            System.Text.Encoding codePage949 = System.Text.Encoding.GetEncoding(949);
+            return System.Text.Encoding.UTF8.GetString(System.Text.Encoding.Convert(codePage949, System.Text.Encoding.UTF8, codePage949.GetBytes(euckr)));
             
         }
 
@@ -1032,10 +1032,9 @@ namespace GarnoRix
             
             foreach (byte i in _notSafeForDisplayInHttpUris.GetBytes(src))
             {
-                // "{0:X}" has no width, so bytes below 0x10 come out as one hex digit. For
-                // example, tab (0x09) becomes "%9" rather than "%09", and byte 0xE4 becomes "%E4".
-                // Every byte is escaped, including letters and digits.
-                encoded += ("%" + string.Format("{0:X}", i));
+                // Every byte is escaped as two hex digits, including letters and digits. For
+                // example, tab (0x09) becomes "%09" and byte 0xE4 becomes "%E4".
+                encoded += ("%" + string.Format("{0:X2}", i));
             }
             return encoded;
         }

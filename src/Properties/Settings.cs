@@ -7,6 +7,19 @@ namespace GarnoRix.Properties
     {
         public static Settings Default { get; } = (Settings)Synchronized(new Settings());
 
+        /// <summary>
+        /// Mono saves a setting that still holds its default value as empty, so each value is set
+        /// before it is saved.
+        /// </summary>
+        public override void Save()
+        {
+            foreach (SettingsProperty property in Properties)
+            {
+                this[property.Name] = this[property.Name];
+            }
+            base.Save();
+        }
+
         [UserScopedSetting, DefaultSettingValue("")]
         public string DestinationFolder { get { return (string)this["DestinationFolder"]; } set { this["DestinationFolder"] = value; } }
 

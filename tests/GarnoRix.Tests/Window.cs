@@ -18,7 +18,7 @@ namespace GarnoRix.Tests
     /// </summary>
     sealed class Window : IDisposable
     {
-        public readonly VelroVel Form = new VelroVel();
+        public readonly VelroVel Form;
         public readonly List<string> Messages = new List<string>();
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "garnorix-" + Guid.NewGuid().ToString("N"));
         public bool Agree = true;
@@ -26,6 +26,8 @@ namespace GarnoRix.Tests
 
         public Window()
         {
+            GarnoRix.Properties.Settings.Default.Reset();
+            Form = new VelroVel();
             Directory.CreateDirectory(Out(""));
             Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
             answering.Tick += (sender, e) => AnswerMessageBoxes();
@@ -62,8 +64,9 @@ namespace GarnoRix.Tests
             int before = Messages.Count;
             Form.buttonStart.PerformClick();
             string[] closing = { Text("MsgNotifyFinish"), Text("MsgAlreadyDone"), Text("MsgNotifyASNeeds") };
+            string crash = Text("MsgCrash").Split('{')[0];
             Stopwatch clock = Stopwatch.StartNew();
-            while (!(Form.buttonStart.Enabled && Messages.Skip(before).Any(closing.Contains)))
+            while (!(Form.buttonStart.Enabled && Messages.Skip(before).Any(m => closing.Contains(m) || m.StartsWith(crash))))
             {
                 if (clock.Elapsed > TimeSpan.FromMinutes(2))
                 {
