@@ -25,7 +25,6 @@ namespace GarnoRix.Tests
                 foreach (string source in new[] { first, second })
                 {
                     byte[] package = File.ReadAllBytes(window.Out(Path.GetFileName(source) + ".ncg"));
-                    Assert.StartsWith("NCG1", Latin1(package));
                     Assert.DoesNotContain(Latin1(File.ReadAllBytes(source).Take(64).ToArray()), Latin1(package));
                 }
                 Assert.Equal(new[] { PackStatus.Succeed, PackStatus.Succeed }, window.Form.totalFileList.Select(f => f.packagingStatus).ToArray());

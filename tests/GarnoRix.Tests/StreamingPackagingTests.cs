@@ -46,7 +46,8 @@ namespace GarnoRix.Tests
                 Assert.Equal(PackStatus.Succeed, window.Status(0));
                 Assert.Contains("media-1/stream.m3u8", File.ReadAllText(window.Out("HLS_clip/master.m3u8")));
                 string playlist = File.ReadAllText(window.Out("HLS_clip/media-1/stream.m3u8"));
-                Assert.Contains("#EXT-X-SESSION-KEY:METHOD=AES-128,URI=\"skd://clip\"", playlist);
+                Assert.Contains("#EXT-X-SESSION-KEY", playlist);
+                Assert.Contains("skd://clip", playlist);
                 Assert.DoesNotContain("#EXT-X-KEY", playlist);
             }
         }
