@@ -125,9 +125,8 @@ namespace PallyConPackagerRuntimeComponent
         static byte[] WidevinePssh(byte[] kid)
         {
             byte[] data = new byte[] { 0x12, (byte)kid.Length }.Concat(kid).ToArray();
-            byte[] box = BigEndian(32 + data.Length).Concat(Encoding.ASCII.GetBytes("pssh")).Concat(new byte[4])
+            return BigEndian(32 + data.Length).Concat(Encoding.ASCII.GetBytes("pssh")).Concat(new byte[4])
                 .Concat(WidevineSystemId).Concat(BigEndian(data.Length)).Concat(data).ToArray();
-            return box;
         }
 
         static byte[] BigEndian(int value)
@@ -154,7 +153,7 @@ namespace PallyConPackagerRuntimeComponent
             return -1;
         }
 
-        static string LocalPath(string path)
+        internal static string LocalPath(string path)
         {
             return path?.Replace('\\', Path.DirectorySeparatorChar);
         }
@@ -165,7 +164,7 @@ namespace PallyConPackagerRuntimeComponent
         /// <summary>Every file in the folder; empty when the folder is missing.</summary>
         public static FileInfo[] GetMp4FileInfoFromFolder(string folder)
         {
-            DirectoryInfo directory = new DirectoryInfo(folder.Replace('\\', Path.DirectorySeparatorChar));
+            DirectoryInfo directory = new DirectoryInfo(PallyConPackagerCLI.LocalPath(folder));
             return directory.Exists ? directory.GetFiles() : new FileInfo[0];
         }
 

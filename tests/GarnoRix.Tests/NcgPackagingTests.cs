@@ -27,7 +27,7 @@ namespace GarnoRix.Tests
                     byte[] package = File.ReadAllBytes(window.Out(Path.GetFileName(source) + ".ncg"));
                     Assert.DoesNotContain(Latin1(File.ReadAllBytes(source).Take(64).ToArray()), Latin1(package));
                 }
-                Assert.Equal(new[] { PackStatus.Succeed, PackStatus.Succeed }, window.Form.totalFileList.Select(f => f.packagingStatus).ToArray());
+                Assert.Equal(new[] { PackStatus.Succeed, PackStatus.Succeed }, window.Statuses);
                 Assert.Contains(window.Text("MsgNotifyFinish"), window.Messages);
 
                 Settings.Default.Reload();

@@ -29,7 +29,7 @@ namespace GarnoRix.Tests
             {
                 window.Start(dash: true, adaptive: true, files: new[] { window.Media("first.mp4"), window.Media("second.mp4") });
 
-                Assert.Equal(new[] { PackStatus.Succeed, PackStatus.Succeed }, window.Form.totalFileList.Select(f => f.packagingStatus).ToArray());
+                Assert.Equal(new[] { PackStatus.Succeed, PackStatus.Succeed }, window.Statuses);
                 Assert.Contains("video-2.mp4", File.ReadAllText(window.Out("DASH_first/stream.mpd")));
                 Assert.Equal(5, Directory.GetFiles(window.Out("DASH_first")).Length);
                 Assert.False(Directory.Exists(window.Out("DASH_second")));
@@ -59,7 +59,7 @@ namespace GarnoRix.Tests
             {
                 window.Start(hls: true, adaptive: true, files: new[] { window.Media("first.mp4"), window.Media("second.mp4") });
 
-                Assert.Equal(new[] { PackStatus.Succeed, PackStatus.Succeed }, window.Form.totalFileList.Select(f => f.packagingStatus).ToArray());
+                Assert.Equal(new[] { PackStatus.Succeed, PackStatus.Succeed }, window.Statuses);
                 Assert.Contains("#EXT-X-SESSION-KEY", File.ReadAllText(window.Out("HLS_first/media-2/stream.m3u8")));
                 Assert.False(Directory.Exists(window.Out("HLS_second")));
             }

@@ -39,6 +39,7 @@ namespace GarnoRix.Tests
         public string Log => Form.textBoxLog.Text;
         public string Text(string name) => Form.resources.GetString(name);
         public VelroVel.PackStatus Status(int index) => Form.totalFileList[index].packagingStatus;
+        public VelroVel.PackStatus[] Statuses => Form.totalFileList.Select(f => f.packagingStatus).ToArray();
 
         /// <summary>A two-second video with sound, made by ffmpeg ("x.avi" gives an AVI).</summary>
         public string Media(string name)
