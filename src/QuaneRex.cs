@@ -43,7 +43,7 @@ namespace GarnoRix
                     form1.SetDRMLabel(form1.resources.GetString("LabelTypeNCG"));
 
                     // Packaging start message
-                    string strFormat = DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss");
+                    string strFormat = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                     form1.AddLog("\r\nNCG Packaging start (" + strFormat + ")\r\n");
 
                     for (i = 0; i < form1.totalFileList.Count; i++)
@@ -193,7 +193,7 @@ namespace GarnoRix
                     form1.SetDRMLabel(form1.resources.GetString("LabelTypeDASH"));
 
                     // Packaging start message
-                    string strFormat = DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss");
+                    string strFormat = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                     form1.AddLog("\r\nDASH Packaging start (" + strFormat + ")\r\n");
 
                     for (i = 0; i < form1.totalFileList.Count; i++)
@@ -325,6 +325,8 @@ namespace GarnoRix
                                     form1.totalFileList[i].packagingStatus = UpdateFailedStatus(DRMType.DASH, i);
                                 }
                                 form1.AddLog(e.Message);
+                                form1.RefreshFileListView();
+                                continue;
                             }
                             //String builder for making command
                             string dashScript = GetDashScript(("\"" + saveDirectory + "\""), cpid.kid, cpid.cencCek, cpid.pssh);
@@ -413,7 +415,7 @@ namespace GarnoRix
                     bool isSucceed = true;
 
 
-                    string strFormat = DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss");
+                    string strFormat = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                     form1.AddLog("\r\nDASH Packaging start (" + strFormat + ")\r\n");
 
                     for (int j = 0; j < form1.totalFileList.Count; j++)
@@ -586,7 +588,7 @@ namespace GarnoRix
                     form1.SetDRMLabel(form1.resources.GetString("LabelTypeHLS"));
 
                     // Packaging start message
-                    string strFormat = DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss");
+                    string strFormat = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                     form1.AddLog("\r\nHLS Packaging start (" + strFormat + ")\r\n");
 
                     for (i = 0; i < form1.totalFileList.Count; i++)
@@ -765,7 +767,7 @@ namespace GarnoRix
                     form1.SetDRMLabel(form1.resources.GetString("LabelTypeHLS"));
 
                     bool isSucceed = true;
-                    string strFormat = DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss");
+                    string strFormat = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                     form1.AddLog("\r\nHLS Packaging start (" + strFormat + ")\r\n");
                     for (int j = 0; j < form1.totalFileList.Count; j++)
                     {
@@ -982,17 +984,18 @@ namespace GarnoRix
             // outer catch for that case.
             using (Process process = Process.Start(psi))
             {
+                // Stderr is drained on its own while stdout is read to the end, so a child that
+                // fills the stderr pipe buffer cannot block both processes.
+                System.Threading.Tasks.Task<string> standardErrorRead = process.StandardError.ReadToEndAsync();
                 using (System.IO.StreamReader output = process.StandardOutput)
                 {
-                    // Stdout is read to the end before stderr is touched. A child that fills the
-                    // stderr pipe buffer while stdout stays open can block both processes.
                     string standardOutputResult = output.ReadToEnd();
                     form1.AddLog(standardOutputResult);
                 }
 
                 using (System.IO.StreamReader error = process.StandardError)
                 {
-                    string standardErrorResult = error.ReadToEnd();
+                    string standardErrorResult = standardErrorRead.Result;
                     if (standardErrorResult.CompareTo("") != 0)
                         form1.AddLog(standardErrorResult);
                 }
@@ -1086,9 +1089,8 @@ namespace GarnoRix
                     packageFailed = false;                   
                 }
             }
-            // Both conditions must hold to count as a failure. A folder with three or more .mp4
-            // files and no stream.mpd is still reported as a success.
-            if (fileInfos.Length < 3 && packageFailed)
+            // A folder without stream.mpd is a failure, however many track files it holds.
+            if (packageFailed)
             {
                 if (Settings.Default.IsCheckedHLS)
                 {

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 using static GarnoRix.VelroVel;
 
@@ -92,6 +93,20 @@ namespace GarnoRix.Tests
                 Assert.Equal(2, tracks.Where(File.Exists).Distinct().Count());
                 packager.DeleteSplitedFiles();
                 Assert.False(Directory.Exists("output") || File.Exists("fragmentFile.mp4"));
+            }
+        }
+
+        [Fact]
+        public void AToolThatFillsItsErrorPipeStillFinishes()
+        {
+            using (Window window = new Window())
+            {
+                QuaneRex packager = new QuaneRex { _mainForm = window.Form };
+
+                Task run = Task.Run(() => packager.ProcessDifferenteProgram("python.exe", "-c \"import sys; sys.stderr.write('e' * 100000); print('tool done')\""));
+
+                window.Until(() => run.IsCompleted);
+                Assert.Contains("tool done", window.Log);
             }
         }
 

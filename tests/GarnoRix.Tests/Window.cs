@@ -66,12 +66,18 @@ namespace GarnoRix.Tests
             Form.buttonStart.PerformClick();
             string[] closing = { Text("MsgNotifyFinish"), Text("MsgAlreadyDone"), Text("MsgNotifyASNeeds") };
             string crash = Text("MsgCrash").Split('{')[0];
+            Until(() => Form.buttonStart.Enabled && Messages.Skip(before).Any(m => closing.Contains(m) || m.StartsWith(crash)));
+        }
+
+        /// <summary>Keeps the window answering until done holds, two minutes at the most.</summary>
+        public void Until(Func<bool> done)
+        {
             Stopwatch clock = Stopwatch.StartNew();
-            while (!(Form.buttonStart.Enabled && Messages.Skip(before).Any(m => closing.Contains(m) || m.StartsWith(crash))))
+            while (!done())
             {
                 if (clock.Elapsed > TimeSpan.FromMinutes(2))
                 {
-                    throw new TimeoutException("Packaging did not finish. Messages: " + string.Join(" | ", Messages) + "\nLog: " + Log);
+                    throw new TimeoutException("Not finished in time. Messages: " + string.Join(" | ", Messages) + "\nLog: " + Log);
                 }
                 Application.DoEvents();
                 Thread.Sleep(20);
