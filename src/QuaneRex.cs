@@ -869,7 +869,7 @@ namespace GarnoRix
                             A_SPackagingSucceed(DRMType.HLS);
                             form1.SetProgressPackaging(form1.totalFileList.Count);
 
-                            form1.AddLog("\r\nSucceed packaging " + "\r\n\r\n");
+                            form1.AddLog("\r\nSucceed packaging \r\n\r\n");
                         }
                         form1.RefreshFileListView();
                     }
@@ -973,12 +973,12 @@ namespace GarnoRix
             VelroVel form1 = ((VelroVel)_mainForm);
 
             ProcessStartInfo psi = new ProcessStartInfo();
-            psi.FileName = (fileName);
-            psi.Arguments = (arguments);
-            psi.CreateNoWindow = (true); // 창을 띄우지 않습니다.
-            psi.UseShellExecute = (false);
-            psi.RedirectStandardOutput = (true);
-            psi.RedirectStandardError = (true);
+            psi.FileName = fileName;
+            psi.Arguments = arguments;
+            psi.CreateNoWindow = true; // 창을 띄우지 않습니다.
+            psi.UseShellExecute = false;
+            psi.RedirectStandardOutput = true;
+            psi.RedirectStandardError = true;
 
             // Process.Start throws if the executable cannot be found. Callers rely on their own
             // outer catch for that case.
@@ -987,13 +987,13 @@ namespace GarnoRix
                 // Stderr is drained on its own while stdout is read to the end, so a child that
                 // fills the stderr pipe buffer cannot block both processes.
                 System.Threading.Tasks.Task<string> standardErrorRead = process.StandardError.ReadToEndAsync();
-                using (System.IO.StreamReader output = process.StandardOutput)
+                using (StreamReader output = process.StandardOutput)
                 {
                     string standardOutputResult = output.ReadToEnd();
                     form1.AddLog(standardOutputResult);
                 }
 
-                using (System.IO.StreamReader error = process.StandardError)
+                using (StreamReader error = process.StandardError)
                 {
                     string standardErrorResult = standardErrorRead.Result;
                     if (standardErrorResult.CompareTo("") != 0)
@@ -1009,7 +1009,7 @@ namespace GarnoRix
             {
                 // The path is relative to the current directory, not to the executable's folder. A
                 // missing file only raises an IOException subclass, which is swallowed.
-                string alllog = File.ReadAllText("./tmp.log", System.Text.Encoding.Default);
+                string alllog = File.ReadAllText("./tmp.log", Encoding.Default);
                 ((VelroVel)_mainForm).AddLog(alllog);
             }
             catch (IOException)
@@ -1022,22 +1022,20 @@ namespace GarnoRix
         {
             // Encodes the text with code page 949, converts those bytes to UTF-8 and reads them
             // back as UTF-8.
-            System.Text.Encoding codePage949 = System.Text.Encoding.GetEncoding(949);
-            return System.Text.Encoding.UTF8.GetString(System.Text.Encoding.Convert(codePage949, System.Text.Encoding.UTF8, codePage949.GetBytes(euckr)));
+            Encoding codePage949 = Encoding.GetEncoding(949);
+            return Encoding.UTF8.GetString(Encoding.Convert(codePage949, Encoding.UTF8, codePage949.GetBytes(euckr)));
             
         }
 
         public static string encodingURI(string src)
         {
-            System.Text.Encoding _notSafeForDisplayInHttpUris = System.Text.Encoding.UTF8;
-
             string encoded = "";
             
-            foreach (byte i in _notSafeForDisplayInHttpUris.GetBytes(src))
+            foreach (byte i in Encoding.UTF8.GetBytes(src))
             {
                 // Every byte is escaped as two hex digits, including letters and digits. For
                 // example, tab (0x09) becomes "%09" and byte 0xE4 becomes "%E4".
-                encoded += ("%" + string.Format("{0:X2}", i));
+                encoded += "%" + string.Format("{0:X2}", i);
             }
             return encoded;
         }
@@ -1066,7 +1064,7 @@ namespace GarnoRix
             String encryptionArgs = "--encryption-args=\"--global-option mpeg-cenc.piff-compatible:true\" --encryption-key=";
             String wideVineHeader = "--widevine --widevine-header \"#";
 
-            String playReadyHeader = "--playready --playready-header=LA_URL:" + GarnoRix.Properties.Settings.Default.LicenseURL;
+            String playReadyHeader = "--playready --playready-header=LA_URL:" + Settings.Default.LicenseURL;
 
             // The Widevine header is the server pssh prefixed with "#" and wrapped in quotes. The
             // PlayReady license URL comes from settings and is left unquoted, so a URL with spaces
@@ -1189,7 +1187,7 @@ namespace GarnoRix
             string[] strings = { "", "" };
             // The split tracks are expected under "output" in the current directory. That folder
             // is where the DASH tool writes when no -o option is given.
-            DirectoryInfo directoryInfo = new DirectoryInfo(System.Environment.CurrentDirectory + "\\output");
+            DirectoryInfo directoryInfo = new DirectoryInfo(Environment.CurrentDirectory + "\\output");
 
             try
             {
@@ -1221,7 +1219,7 @@ namespace GarnoRix
         {
             VelroVel form1 = ((VelroVel)_mainForm);
 
-            String rootPath = System.Environment.CurrentDirectory;
+            String rootPath = Environment.CurrentDirectory;
             DirectoryInfo directoryInfo1 = new DirectoryInfo(rootPath);
             try
             {
