@@ -679,14 +679,14 @@ namespace GarnoRix
 
                             //package check!
                             bool packageFailed = true;
-                            DirectoryInfo d_r = new DirectoryInfo(saveDirectory);
+                            DirectoryInfo outputDirectory = new DirectoryInfo(saveDirectory);
                             try
                             {
-                                if (d_r.Exists)
+                                if (outputDirectory.Exists)
                                 {
                                     // directoryInfo was created before packaging, and GetFiles
-                                    // returns a fresh listing each time it is called. d_r is only
-                                    // used for the existence check.
+                                    // returns a fresh listing each time it is called.
+                                    // outputDirectory is only used for the existence check.
                                     foreach (FileInfo files in directoryInfo.GetFiles())
                                     {
                                         if (files.Name.Equals("master.m3u8"))
@@ -1184,7 +1184,7 @@ namespace GarnoRix
             ProcessDifferenteProgram("python.exe", String.Format("{0} {1} {2}", form1._mpegDashFile,dashScript,fragmentFile));
 
             //get split track files
-            string[] strings = { "", "" };
+            string[] trackFiles = { "", "" };
             // The split tracks are expected under "output" in the current directory. That folder
             // is where the DASH tool writes when no -o option is given.
             DirectoryInfo directoryInfo = new DirectoryInfo(Environment.CurrentDirectory + "\\output");
@@ -1202,7 +1202,7 @@ namespace GarnoRix
                             // Only two slots exist. A third file whose extension contains "mp4"
                             // throws IndexOutOfRangeException, and that exception is not caught
                             // here because it is not an IOException.
-                            strings[j++] = fileInfo[i].FullName;
+                            trackFiles[j++] = fileInfo[i].FullName;
                             continue;
                         }
                     }
@@ -1212,7 +1212,7 @@ namespace GarnoRix
             {
                 form1.AddLog(ex.Message);
             }
-            return strings;
+            return trackFiles;
         }
 
         public void DeleteSplitedFiles()
@@ -1220,19 +1220,19 @@ namespace GarnoRix
             VelroVel form1 = ((VelroVel)_mainForm);
 
             String rootPath = Environment.CurrentDirectory;
-            DirectoryInfo directoryInfo1 = new DirectoryInfo(rootPath);
+            DirectoryInfo rootDirectory = new DirectoryInfo(rootPath);
             try
             {
-                if (directoryInfo1.Exists)
+                if (rootDirectory.Exists)
                 {
-                    FileInfo[] fileInfo1 = directoryInfo1.GetFiles();
-                    for (int i = 0; i < fileInfo1.Length; i++)
+                    FileInfo[] rootFiles = rootDirectory.GetFiles();
+                    for (int i = 0; i < rootFiles.Length; i++)
                     {
                         // Deletes only the first file whose name matches the fragment temp file
                         // name exactly, then stops.
-                        if (fileInfo1[i].Name.CompareTo(Settings.Default.FregmentTempFile) == 0)
+                        if (rootFiles[i].Name.CompareTo(Settings.Default.FregmentTempFile) == 0)
                         {
-                            fileInfo1[i].Delete();
+                            rootFiles[i].Delete();
                             break;
                         }
                     }
@@ -1243,12 +1243,12 @@ namespace GarnoRix
                 form1.AddLog(ex.Message);
             }
 
-            DirectoryInfo directoryInfo2 = new DirectoryInfo(rootPath + "\\output");
+            DirectoryInfo outputDirectory = new DirectoryInfo(rootPath + "\\output");
             try
             {
-                if (directoryInfo2.Exists)
+                if (outputDirectory.Exists)
                 {
-                    directoryInfo2.Delete(true);
+                    outputDirectory.Delete(true);
                 }
             }
             catch (IOException ex)
@@ -1265,18 +1265,18 @@ namespace GarnoRix
         /// </summary>
         public PackStatus UpdateFailedStatus(DRMType type, int idxItem)
         {
-            PackStatus temp = PackStatus.Failed;
+            PackStatus status = PackStatus.Failed;
             VelroVel form1 = ((VelroVel)_mainForm);
 
             if (type == DRMType.DASH)
             {
                 if (form1.totalFileList[idxItem].packResult == PackStatus.Failed_NCG)
                 {
-                    temp = PackStatus.Failed_NCG_DASH;
+                    status = PackStatus.Failed_NCG_DASH;
                 }
                 else
                 {
-                    temp = PackStatus.Failed_DASH;
+                    status = PackStatus.Failed_DASH;
                 }
             }
             else if (type == DRMType.HLS)
@@ -1286,20 +1286,20 @@ namespace GarnoRix
                 switch (form1.totalFileList[idxItem].packResult)
                 {
                     case PackStatus.Failed_NCG:
-                        temp = PackStatus.Failed_NCG_HLS;
+                        status = PackStatus.Failed_NCG_HLS;
                         break;
                     case PackStatus.Failed_DASH:
-                        temp = PackStatus.Failed_DASH_HLS;
+                        status = PackStatus.Failed_DASH_HLS;
                         break;
                     case PackStatus.Failed_NCG_DASH:
-                        temp = PackStatus.Failed;
+                        status = PackStatus.Failed;
                         break;
                     default:
-                        temp = PackStatus.Failed_HLS;
+                        status = PackStatus.Failed_HLS;
                         break;
                 }
             }
-            return temp;
+            return status;
         }
         #endregion
 
