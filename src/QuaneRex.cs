@@ -643,9 +643,9 @@ namespace GarnoRix
                                 if (directoryInfo.Exists)
                                 {
                                     bool hasManifest = false;
-                                    foreach (FileInfo files in directoryInfo.GetFiles())
+                                    foreach (FileInfo file in directoryInfo.GetFiles())
                                     {
-                                        if (files.Name.Equals("master.m3u8"))
+                                        if (file.Name.Equals("master.m3u8"))
                                         {
                                             hasManifest = true;
                                         }
@@ -687,9 +687,9 @@ namespace GarnoRix
                                     // directoryInfo was created before packaging, and GetFiles
                                     // returns a fresh listing each time it is called.
                                     // outputDirectory is only used for the existence check.
-                                    foreach (FileInfo files in directoryInfo.GetFiles())
+                                    foreach (FileInfo file in directoryInfo.GetFiles())
                                     {
-                                        if (files.Name.Equals("master.m3u8"))
+                                        if (file.Name.Equals("master.m3u8"))
                                         {
                                             packageFailed = false;
 
